@@ -13,87 +13,87 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern int _isnan(double value);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe Anyval* dispatchmult(EfiCallContext* p0, aMatrix* p1, aMatrix* p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double norm2(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* cholesky(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* svd2(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aComplex* tr(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* inv2(EfiCallContext* p0, aMatrix* p1, [MarshalAs(UnmanagedType.U1)] bool p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe uint rank(EfiCallContext* p0, aRealMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aComplex* sigmasum(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double norme(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* mult(EfiCallContext* p0, aMatrix* p1, aMatrix* p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double cond1(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* lu(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* mx_power(EfiCallContext* p0, aMatrix* p1, int p2, [MarshalAs(UnmanagedType.U1)] bool p3);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double condi(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double normi(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* geninv(EfiCallContext* p0, aMatrix* p1, double p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aRealMatrix* identity(EfiCallContext* p0, uint p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* rref(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double norm1(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* crossprod(EfiCallContext* p0, aMatrix* p1, aMatrix* p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double conde(EfiCallContext* p0, aMatrix* p1);
 
@@ -101,11 +101,11 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void AllocatorRelease(ImcAllocator* allocator);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double cond2(EfiCallContext* p0, aMatrix* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe aMatrix* qr(EfiCallContext* p0, aMatrix* p1);
 
@@ -117,119 +117,119 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* AllocatorAlloc(ImcAllocator* allocator, uint size);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void cblas_daxpy(int p0, double p1, double* p2, int p3, double* p4, int p5);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void cblas_dcopy(int p0, double* p1, int p2, double* p3, int p4);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dgeev_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dgeev(sbyte* p0, sbyte* p1, int* p2, double* p3, int* p4, double* p5, double* p6, double* p7, int* p8, double* p9, int* p10, double* p11, int* p12, int* p13);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dgelsy_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dgelsy(int* p0, int* p1, int* p2, double* p3, int* p4, double* p5, int* p6, int* p7, double* p8, int* p9, double* p10, int* p11, int* p12);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zgesvd_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zgesvd(sbyte* p0, sbyte* p1, int* p2, int* p3, _MKL_Complex16* p4, int* p5, double* p6, _MKL_Complex16* p7, int* p8, _MKL_Complex16* p9, int* p10, _MKL_Complex16* p11, int* p12, double* p13, int* p14);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zgelsy_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zgelsy(int* p0, int* p1, int* p2, _MKL_Complex16* p3, int* p4, _MKL_Complex16* p5, int* p6, int* p7, double* p8, int* p9, _MKL_Complex16* p10, int* p11, double* p12, int* p13);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zheev_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zheev(sbyte* p0, sbyte* p1, int* p2, _MKL_Complex16* p3, int* p4, double* p5, _MKL_Complex16* p6, int* p7, double* p8, int* p9);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zgetri_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zgetri(int* p0, _MKL_Complex16* p1, int* p2, int* p3, _MKL_Complex16* p4, int* p5, int* p6);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void cblas_zdotc_sub(int p0, void* p1, int p2, void* p3, int p4, void* p5);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void cblas_zgemm(int p0, int p1, int p2, int p3, int p4, int p5, void* p6, void* p7, int p8, void* p9, int p10, void* p11, void* p12, int p13);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dsyev_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dsyev(sbyte* p0, sbyte* p1, int* p2, double* p3, int* p4, double* p5, double* p6, int* p7, int* p8);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dsytri_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dsytri(sbyte* p0, int* p1, double* p2, int* p3, int* p4, double* p5, int* p6);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dsytrf_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dsytrf(sbyte* p0, int* p1, double* p2, int* p3, int* p4, double* p5, int* p6, int* p7);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zggev_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zggev(sbyte* p0, sbyte* p1, int* p2, _MKL_Complex16* p3, int* p4, _MKL_Complex16* p5, int* p6, _MKL_Complex16* p7, _MKL_Complex16* p8, _MKL_Complex16* p9, int* p10, _MKL_Complex16* p11, int* p12, _MKL_Complex16* p13, int* p14, double* p15, int* p16);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dgesv_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dgesv(int* p0, int* p1, double* p2, int* p3, int* p4, double* p5, int* p6, int* p7);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zgeev_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zgeev(sbyte* p0, sbyte* p1, int* p2, _MKL_Complex16* p3, int* p4, _MKL_Complex16* p5, _MKL_Complex16* p6, int* p7, _MKL_Complex16* p8, int* p9, _MKL_Complex16* p10, int* p11, double* p12, int* p13);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void cblas_dgemv(int p0, int p1, int p2, int p3, double p4, double* p5, int p6, double* p7, int p8, double p9, double* p10, int p11);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zgesv_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zgesv(int* p0, int* p1, _MKL_Complex16* p2, int* p3, int* p4, _MKL_Complex16* p5, int* p6, int* p7);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dggev_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dggev(sbyte* p0, sbyte* p1, int* p2, double* p3, int* p4, double* p5, int* p6, double* p7, double* p8, double* p9, double* p10, int* p11, double* p12, int* p13, double* p14, int* p15, int* p16);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void cblas_zdotu_sub(int p0, void* p1, int p2, void* p3, int p4, void* p5);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dgesvd_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dgesvd(sbyte* p0, sbyte* p1, int* p2, int* p3, double* p4, int* p5, double* p6, double* p7, int* p8, double* p9, int* p10, double* p11, int* p12, int* p13);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zladiv_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zladiv(_MKL_Complex16* p0, _MKL_Complex16* p1, _MKL_Complex16* p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void cblas_zgemv(int p0, int p1, int p2, int p3, void* p4, void* p5, int p6, void* p7, int p8, void* p9, void* p10, int p11);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dgetrf_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dgetrf(int* p0, int* p1, double* p2, int* p3, int* p4, int* p5);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "dgetri_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void dgetri(int* p0, double* p1, int* p2, int* p3, double* p4, int* p5, int* p6);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("liblapack.so.3", EntryPoint = "zgetrf_", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void zgetrf(int* p0, int* p1, _MKL_Complex16* p2, int* p3, int* p4, int* p5);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void cblas_dgemm(int p0, int p1, int p2, int p3, int p4, int p5, double p6, double* p7, int p8, double* p9, int p10, double p11, double* p12, int p13);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("libblas.so.3", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe double cblas_ddot(int p0, double* p1, int p2, double* p3, int p4);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("native.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void NativeKernel(int p0, int p1, int p2, double* p3, double* p4, int* p5, int p6);
 
