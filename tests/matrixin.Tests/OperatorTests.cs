@@ -19,9 +19,10 @@ public class OperatorTests
     public void ProductOnVectors()
     {
         MatVal left = Values.Real(3, 1, 1.0, 2.0, 3.0);
-        AssertReal(Module1.VecVecOpA(left, Values.Real(3, 1, 4.0, 5.0, 6.0)), 4.0, 10.0, 18.0);
-        AssertReal(Module1.VecVecOpB(left, Values.Real(3, 1, 4.0, 5.0, 6.0)), 4.0, 10.0, 18.0);
-        AssertReal(Module1.VecVecOpC(left, Values.Real(3, 1, 4.0, 5.0, 6.0)), 4.0, 10.0, 18.0);
+        MatVal right = Values.Real(3, 1, 4.0, 5.0, 6.0);
+        AssertReal(Module1.VecVecOpA(left, right), 4.0, 10.0, 18.0);
+        AssertReal(Module1.VecVecOpB(left, right), 4.0, 10.0, 18.0);
+        AssertReal(Module1.VecVecOpC(left, right), 4.0, 10.0, 18.0);
         AssertReal(Module1.CheckedVecScalarOpA(left, Values.Number(2.0)), 2.0, 4.0, 6.0);
         AssertReal(Module1.CheckedScalarVecOpA(Values.Number(-1.0), left), -1.0, -2.0, -3.0);
     }
