@@ -14,11 +14,11 @@ internal static class Program
 
         // A nested array holding a number and a vector, times 3.
         MatVal nested = new MatVal(2, 1);
-        nested.set___nd4735e3a265e16eee03f5971(0, 0, new NumVal(2.0, 0.0));
-        nested.set___nd4735e3a265e16eee03f5971(1, 0, new MatVal(new double[] { 1.0, 4.0 }, null, 2, 1, 2));
+        nested.SetElement(0, 0, new NumVal(2.0, 0.0));
+        nested.SetElement(1, 0, new MatVal(new double[] { 1.0, 4.0 }, null, 2, 1, 2));
         MatVal product = Module1.CheckedVecScalarOpA(nested, new NumVal(3.0, 0.0));
-        NumVal first = (NumVal)product.get___nd4735e3a265e16eee03f5971(0, 0);
-        MatVal second = (MatVal)product.get___nd4735e3a265e16eee03f5971(1, 0);
+        NumVal first = (NumVal)product.GetElement(0, 0);
+        MatVal second = (MatVal)product.GetElement(1, 0);
         Console.WriteLine("[2; [1; 4]] * 3 = [" + first.Data.rp + "; [" + second.m_rarr[0] + "; " + second.m_rarr[1] + "]]");
 
         // The elements of a 2x2 matrix nearest to 5.

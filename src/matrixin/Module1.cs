@@ -451,7 +451,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = x.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = x.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -468,7 +468,7 @@ internal partial class Module1
                     }
                     value = ElementUnaryOp(elementMatrix);
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -562,7 +562,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -607,7 +607,7 @@ internal partial class Module1
                         value = VecVecOpA(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -622,7 +622,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -672,7 +672,7 @@ internal partial class Module1
                         value = VecVecOpB(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -687,7 +687,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -732,7 +732,7 @@ internal partial class Module1
                         value = kl(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -747,7 +747,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -792,7 +792,7 @@ internal partial class Module1
                         value = kl(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -816,7 +816,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -861,7 +861,7 @@ internal partial class Module1
                         value = MatMatOpC(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -876,7 +876,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -921,7 +921,7 @@ internal partial class Module1
                         value = MatMatOpE(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -959,8 +959,8 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object rightElement = right.get___nd4735e3a265e16eee03f5971(row, col);
-                object leftElement = left.get___nd4735e3a265e16eee03f5971(row, col);
+                object rightElement = right.GetElement(row, col);
+                object leftElement = left.GetElement(row, col);
                 object value;
                 NumVal leftScalar = leftElement as NumVal;
                 if ((object)leftScalar != null)
@@ -1015,7 +1015,7 @@ internal partial class Module1
                         value = VecVecOpA(leftMatrix, rightMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -1030,8 +1030,8 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object rightElement = right.get___nd4735e3a265e16eee03f5971(row, col);
-                object leftElement = left.get___nd4735e3a265e16eee03f5971(row, col);
+                object rightElement = right.GetElement(row, col);
+                object leftElement = left.GetElement(row, col);
                 object value;
                 NumVal leftScalar = leftElement as NumVal;
                 if ((object)leftScalar != null)
@@ -1076,7 +1076,7 @@ internal partial class Module1
                         value = MatMatOpC(leftMatrix, rightMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -1175,7 +1175,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -1220,7 +1220,7 @@ internal partial class Module1
                         value = kl(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -1235,7 +1235,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -1280,7 +1280,7 @@ internal partial class Module1
                         value = MatMatOpD(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -1304,7 +1304,7 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object element = matrix.get___nd4735e3a265e16eee03f5971(row, col);
+                object element = matrix.GetElement(row, col);
                 object value;
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
@@ -1349,7 +1349,7 @@ internal partial class Module1
                         value = VecVecOpC(elementMatrix, otherMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -1364,8 +1364,8 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object rightElement = right.get___nd4735e3a265e16eee03f5971(row, col);
-                object leftElement = left.get___nd4735e3a265e16eee03f5971(row, col);
+                object rightElement = right.GetElement(row, col);
+                object leftElement = left.GetElement(row, col);
                 object value;
                 NumVal leftScalar = leftElement as NumVal;
                 if ((object)leftScalar != null)
@@ -1410,7 +1410,7 @@ internal partial class Module1
                         value = VecVecOpB(leftMatrix, rightMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -1425,8 +1425,8 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object rightElement = right.get___nd4735e3a265e16eee03f5971(row, col);
-                object leftElement = left.get___nd4735e3a265e16eee03f5971(row, col);
+                object rightElement = right.GetElement(row, col);
+                object leftElement = left.GetElement(row, col);
                 object value;
                 NumVal leftScalar = leftElement as NumVal;
                 if ((object)leftScalar != null)
@@ -1471,7 +1471,7 @@ internal partial class Module1
                         value = MatMatOpE(leftMatrix, rightMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -1522,8 +1522,8 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object rightElement = right.get___nd4735e3a265e16eee03f5971(row, col);
-                object leftElement = left.get___nd4735e3a265e16eee03f5971(row, col);
+                object rightElement = right.GetElement(row, col);
+                object leftElement = left.GetElement(row, col);
                 object value;
                 NumVal leftScalar = leftElement as NumVal;
                 if ((object)leftScalar != null)
@@ -1568,7 +1568,7 @@ internal partial class Module1
                         value = MatMatOpD(leftMatrix, rightMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;
@@ -1592,8 +1592,8 @@ internal partial class Module1
         {
             for (int row = 0; row < rows; row++)
             {
-                object rightElement = right.get___nd4735e3a265e16eee03f5971(row, col);
-                object leftElement = left.get___nd4735e3a265e16eee03f5971(row, col);
+                object rightElement = right.GetElement(row, col);
+                object leftElement = left.GetElement(row, col);
                 object value;
                 NumVal leftScalar = leftElement as NumVal;
                 if ((object)leftScalar != null)
@@ -1648,7 +1648,7 @@ internal partial class Module1
                         value = VecVecOpC(leftMatrix, rightMatrix);
                     }
                 }
-                result.set___nd4735e3a265e16eee03f5971(row, col, value);
+                result.SetElement(row, col, value);
             }
         }
         return result;

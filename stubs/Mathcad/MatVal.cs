@@ -70,7 +70,7 @@ namespace Mcd
             get { return Data.m_cols; }
         }
 
-        public object get___nd4735e3a265e16eee03f5971(int row, int col)
+        public object GetElement(int row, int col)
         {
             int index = col * Data.m_rows + row;
             if (m_parr != null && m_parr.ContainsKey(index))
@@ -80,7 +80,7 @@ namespace Mcd
             return new NumVal(m_rarr[index], m_iarr == null ? 0.0 : m_iarr[index]);
         }
 
-        public void set___nd4735e3a265e16eee03f5971(int row, int col, object value)
+        public void SetElement(int row, int col, object value)
         {
             int index = col * Data.m_rows + row;
             NumVal number = value as NumVal;
@@ -105,7 +105,7 @@ namespace Mcd
 
         public object mcd_get_2(uint row, uint col)
         {
-            return get___nd4735e3a265e16eee03f5971((int)row, (int)col);
+            return GetElement((int)row, (int)col);
         }
 
         public double get_real(int row, int col)

@@ -79,7 +79,7 @@ public class ArgumentTests
         Hashtable table = new Hashtable();
         table[1] = "b";
         MatVal nested = (MatVal)Module1.NewMatValWithTable(new double[] { 1.0, 0.0 }, new double[2], 2, 1, table);
-        Assert.Equal("b", nested.get___nd4735e3a265e16eee03f5971(1, 0));
+        Assert.Equal("b", nested.GetElement(1, 0));
         Assert.Null(nested.m_iarr);
         Assert.Null(((MatVal)Module1.NewMatValWithTable(new double[] { 1.0 }, new double[1], 1, 1, new Hashtable())).m_parr);
         comp[] packed = Module1.Pack(column, default(comp));

@@ -61,21 +61,21 @@ public class OperatorTests
     {
         MatVal nested = Values.Nested(2, 1, Values.Number(3.0), Values.Real(2, 1, 1.0, 2.0));
         MatVal product = Module1.CheckedVecScalarOpA(nested, Values.Number(2.0));
-        AssertNumber(product.get___nd4735e3a265e16eee03f5971(0, 0), 6.0, 0.0);
-        AssertReal((MatVal)product.get___nd4735e3a265e16eee03f5971(1, 0), 2.0, 4.0);
+        AssertNumber(product.GetElement(0, 0), 6.0, 0.0);
+        AssertReal((MatVal)product.GetElement(1, 0), 2.0, 4.0);
         MatVal quotient = Module1.ScalarMatOpA(nested, Values.Number(6.0));
-        AssertNumber(quotient.get___nd4735e3a265e16eee03f5971(0, 0), 2.0, 0.0);
-        AssertReal((MatVal)quotient.get___nd4735e3a265e16eee03f5971(1, 0), 6.0, 3.0);
+        AssertNumber(quotient.GetElement(0, 0), 2.0, 0.0);
+        AssertReal((MatVal)quotient.GetElement(1, 0), 6.0, 3.0);
         MatVal other = Values.Nested(2, 1, Values.Number(1.0), Values.Real(2, 1, 5.0, 5.0));
         MatVal swapped = Module1.MatMatOpE(nested, other);
-        AssertNumber(swapped.get___nd4735e3a265e16eee03f5971(0, 0), -2.0, 0.0);
-        AssertReal((MatVal)swapped.get___nd4735e3a265e16eee03f5971(1, 0), 4.0, 3.0);
+        AssertNumber(swapped.GetElement(0, 0), -2.0, 0.0);
+        AssertReal((MatVal)swapped.GetElement(1, 0), 4.0, 3.0);
         MatVal difference = Module1.MatMatOpC(nested, other);
-        AssertNumber(difference.get___nd4735e3a265e16eee03f5971(0, 0), 2.0, 0.0);
-        AssertReal((MatVal)difference.get___nd4735e3a265e16eee03f5971(1, 0), -4.0, -3.0);
+        AssertNumber(difference.GetElement(0, 0), 2.0, 0.0);
+        AssertReal((MatVal)difference.GetElement(1, 0), -4.0, -3.0);
         MatVal negated = Module1.UnaryOp(nested);
-        AssertNumber(negated.get___nd4735e3a265e16eee03f5971(0, 0), -3.0, 0.0);
-        AssertReal((MatVal)negated.get___nd4735e3a265e16eee03f5971(1, 0), -1.0, -2.0);
+        AssertNumber(negated.GetElement(0, 0), -3.0, 0.0);
+        AssertReal((MatVal)negated.GetElement(1, 0), -1.0, -2.0);
     }
 
     [Fact]

@@ -17,7 +17,7 @@ internal static class Values
         MatVal nested = new MatVal(rows, cols);
         for (int index = 0; index < elements.Length; index++)
         {
-            nested.set___nd4735e3a265e16eee03f5971(index % rows, index / rows, elements[index]);
+            nested.SetElement(index % rows, index / rows, elements[index]);
         }
         return nested;
     }
