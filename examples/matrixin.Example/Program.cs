@@ -10,7 +10,7 @@ internal static class Program
         // The host's part: a call's context, and the slot through which Module1 finds the current allocator.
         ImcAllocator* allocator = NativeHost.AllocatorCreate();
         int slot = (int)allocator;
-        Module1.hx = &slot;
+        Module1.CurrentAllocatorSlot = &slot;
 
         // A nested array holding a number and a vector, times 3.
         MatVal nested = new MatVal(2, 1);

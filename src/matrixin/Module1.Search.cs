@@ -4,19 +4,19 @@ using System.Runtime.InteropServices;
 internal partial class Module1
 {
     // 2^53, set by InitExactIntegerLimit.
-    internal static double dh;
+    internal static double ExactIntegerLimit;
 
     // Address of a 32-bit slot that holds the current allocator's address; the host sets it.
-    internal unsafe static void* hx;
+    internal unsafe static void* CurrentAllocatorSlot;
 
-    internal static bool pe(double value)
+    internal static bool IsComparable(double value)
     {
         return _isnan(value) == 0;
     }
 
     // Appends the (row, col) of each numeric element in the given columns and rows, in column order,
     // whose real part pred accepts.
-    internal unsafe static void pf(indicesList* list, MatVal matrix, uint firstCol, uint lastCol, uint firstRow, uint lastRow, comparison_pred pred, int flags)
+    internal unsafe static void CollectMatchingIndices(indicesList* list, MatVal matrix, uint firstCol, uint lastCol, uint firstRow, uint lastRow, comparison_pred pred, int flags)
     {
         for (uint col = firstCol; col <= lastCol; col++)
         {
@@ -40,7 +40,7 @@ internal partial class Module1
     }
 }
 
-// The (row, col) pairs that pf found: pairs[2 * i] is the row and pairs[2 * i + 1] the column of the i-th.
+// The (row, col) pairs that CollectMatchingIndices found: pairs[2 * i] is the row and pairs[2 * i + 1] the column of the i-th.
 internal unsafe struct indicesList
 {
     internal int count;

@@ -273,7 +273,7 @@ internal partial class Module1
             }
             factor *= factor;
         }
-        dh = result;
+        ExactIntegerLimit = result;
     }
 
     internal static double Gcd(double x, double y)
@@ -1729,7 +1729,7 @@ internal partial class Module1
 
     internal unsafe static int** AllocateIndexBuffer(indicesList* list, int sz)
     {
-        int** buffer = (int**)AllocatorAlloc((ImcAllocator*)(*(int*)hx), 8u);
+        int** buffer = (int**)AllocatorAlloc((ImcAllocator*)(*(int*)CurrentAllocatorSlot), 8u);
         uint count = (uint)((sz << 1) / 2 + 1);
         uint bytes;
         if (count <= 536870911u)
@@ -1740,7 +1740,7 @@ internal partial class Module1
         {
             bytes = uint.MaxValue;
         }
-        void* storage = AllocatorAlloc((ImcAllocator*)(*(int*)hx), bytes);
+        void* storage = AllocatorAlloc((ImcAllocator*)(*(int*)CurrentAllocatorSlot), bytes);
         *(int*)buffer = (int)storage;
         *(int*)((byte*)buffer + 4) = (int)((byte*)storage + sz * 4);
         return buffer;
@@ -1763,7 +1763,7 @@ internal partial class Module1
                         if ((object)number != null)
                         {
                             double value = number.Data.rp;
-                            if (pe(value))
+                            if (IsComparable(value))
                             {
                                 double distance = Math.Abs(value - target);
                                 if (distance < nearest)
@@ -1785,11 +1785,11 @@ internal partial class Module1
             while (col <= lastCol);
             if (nearest == 0.0)
             {
-                pf(list, matrix, firstCol, lastCol, firstRow, lastRow, (comparison_pred)new eq_ignoreIp_pred(target, option), flags);
+                CollectMatchingIndices(list, matrix, firstCol, lastCol, firstRow, lastRow, (comparison_pred)new eq_ignoreIp_pred(target, option), flags);
                 return list;
             }
         }
-        pf(list, matrix, firstCol, lastCol, firstRow, lastRow, (comparison_pred)new range_pred(target - nearest, nearest + target, option), flags);
+        CollectMatchingIndices(list, matrix, firstCol, lastCol, firstRow, lastRow, (comparison_pred)new range_pred(target - nearest, nearest + target, option), flags);
         return list;
     }
 

@@ -54,7 +54,7 @@ public class ArgumentTests
     public unsafe void NumberHelpers()
     {
         Module1.InitExactIntegerLimit();
-        Assert.Equal(9007199254740992.0, Module1.dh);
+        Assert.Equal(9007199254740992.0, Module1.ExactIntegerLimit);
         Assert.Equal(6.0, Module1.Gcd(12.0, -18.0));
         Assert.Equal(25.0, Module1.cpxnormsq(3.0, 4.0));
         num_val product = default(num_val);

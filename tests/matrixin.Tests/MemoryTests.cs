@@ -47,7 +47,7 @@ public unsafe class MemoryTests
         Assert.Equal(new int[] { 3, 0x7FF40000, 3, 2, (int)values, 0 }, new int[] { header[0], header[1], header[2], header[3], header[4], header[5] });
         Assert.Equal(2.5, ((double*)header[4])[1]);
         int slot = (int)allocator;
-        Module1.hx = &slot;
+        Module1.CurrentAllocatorSlot = &slot;
         int* buffer = (int*)Module1.AllocateIndexBuffer(null, 5);
         Assert.Equal(5 * 4, buffer[1] - buffer[0]);
         Module1.ReleaseContextMemory((EfiCallContext*)allocator);
