@@ -2,7 +2,8 @@ using Mcd;
 
 // The element-wise kernels that Module1's operator dispatchers hand plain arrays and numbers to:
 // the vector families compute a product, matrix families A and B a quotient, C, D and E a difference
-// (E with its operands swapped), UnaryOp a negation; the Scalar* forms put the scalar on the left.
+// (E with its operands swapped), UnaryOp a negation. Each name reads in the order the kernel computes,
+// saying which real or complex operands the dispatchers pick it for; a Reversed kernel swaps its operands.
 internal partial class Module1
 {
     internal delegate void ScalarOperation(ref num_val res, ref num_val x, ref num_val y);
@@ -89,302 +90,227 @@ internal partial class Module1
     }
 
     // Products: x * y, y * x, m[i] * s, s * m[i], l[i] * r[i], and r[i] * l[i].
-    internal static object kt(NumVal x, NumVal y)
+    internal static object NumberTimesNumber(NumVal x, NumVal y)
     {
         return ScalarKernel(x, y, ComplexMultiply);
     }
 
-    internal static object oi(NumVal x, NumVal y)
-    {
-        return ScalarKernel(x, y, ComplexMultiply);
-    }
-
-    internal static object na(NumVal x, NumVal y)
+    internal static object NumberTimesNumberReversed(NumVal x, NumVal y)
     {
         return ScalarKernel(y, x, ComplexMultiply);
     }
 
-    internal static MatVal mh(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealArrayTimesRealScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexMultiply);
     }
 
-    internal static MatVal lm(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealArrayTimesComplexScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexMultiply);
     }
 
-    internal static MatVal ln(MatVal matrix, ref num_val scalar)
+    internal static MatVal ComplexArrayTimesScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexMultiply);
     }
 
-    internal static MatVal ns(MatVal matrix, ref num_val scalar)
-    {
-        return MatrixScalarKernel(matrix, ref scalar, false, ComplexMultiply);
-    }
-
-    internal static MatVal nt(MatVal matrix, ref num_val scalar)
-    {
-        return MatrixScalarKernel(matrix, ref scalar, false, ComplexMultiply);
-    }
-
-    internal static MatVal mj(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealScalarTimesRealArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexMultiply);
     }
 
-    internal static MatVal lp(MatVal matrix, ref num_val scalar)
+    internal static MatVal ComplexScalarTimesRealArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexMultiply);
     }
 
-    internal static MatVal lq(MatVal matrix, ref num_val scalar)
+    internal static MatVal ScalarTimesComplexArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexMultiply);
     }
 
-    internal static MatVal mw(MatVal left, MatVal right)
+    internal static MatVal RealArrayTimesRealArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexMultiply);
     }
 
-    internal static MatVal mp(MatVal left, MatVal right)
+    internal static MatVal RealArrayTimesComplexArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexMultiply);
     }
 
-    internal static MatVal mq(MatVal left, MatVal right)
+    internal static MatVal ComplexArrayTimesRealArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexMultiply);
     }
 
-    internal static MatVal mr(MatVal left, MatVal right)
+    internal static MatVal ComplexArrayTimesComplexArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexMultiply);
     }
 
-    internal static MatVal os(MatVal left, MatVal right)
-    {
-        return MatrixMatrixKernel(left, right, ComplexMultiply);
-    }
-
-    internal static MatVal ot(MatVal left, MatVal right)
-    {
-        return MatrixMatrixKernel(left, right, ComplexMultiply);
-    }
-
-    internal static MatVal ou(MatVal left, MatVal right)
-    {
-        return MatrixMatrixKernel(left, right, ComplexMultiply);
-    }
-
-    internal static MatVal oc(MatVal left, MatVal right)
+    internal static MatVal RealArrayTimesRealArrayReversed(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(right, left, ComplexMultiply);
     }
 
-    internal static MatVal nv(MatVal left, MatVal right)
+    internal static MatVal RealArrayTimesComplexArrayReversed(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(right, left, ComplexMultiply);
     }
 
-    internal static MatVal nw(MatVal left, MatVal right)
+    internal static MatVal ComplexArrayTimesRealArrayReversed(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(right, left, ComplexMultiply);
     }
 
-    internal static MatVal nx(MatVal left, MatVal right)
+    internal static MatVal ComplexArrayTimesComplexArrayReversed(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(right, left, ComplexMultiply);
     }
 
     // Quotients: x / y, y / x, m[i,j] / s, s / m[i,j], and l[i,j] / r[i,j].
-    internal static object lc(NumVal x, NumVal y)
+    internal static object NumberOverNumber(NumVal x, NumVal y)
     {
         return ScalarKernel(x, y, ComplexDivide);
     }
 
-    internal static object oe(NumVal x, NumVal y)
-    {
-        return ScalarKernel(x, y, ComplexDivide);
-    }
-
-    internal static object nd(NumVal x, NumVal y)
+    internal static object NumberOverNumberReversed(NumVal x, NumVal y)
     {
         return ScalarKernel(y, x, ComplexDivide);
     }
 
-    internal static MatVal mg(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealArrayOverRealScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexDivide);
     }
 
-    internal static MatVal ls(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealArrayOverComplexScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexDivide);
     }
 
-    internal static MatVal lt(MatVal matrix, ref num_val scalar)
+    internal static MatVal ComplexArrayOverScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexDivide);
     }
 
-    internal static MatVal nl(MatVal matrix, ref num_val scalar)
-    {
-        return MatrixScalarKernel(matrix, ref scalar, false, ComplexDivide);
-    }
-
-    internal static MatVal nm(MatVal matrix, ref num_val scalar)
-    {
-        return MatrixScalarKernel(matrix, ref scalar, false, ComplexDivide);
-    }
-
-    internal static MatVal mk(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealScalarOverRealArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexDivide);
     }
 
-    internal static MatVal lw(MatVal matrix, ref num_val scalar)
+    internal static MatVal ComplexScalarOverRealArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexDivide);
     }
 
-    internal static MatVal lx(MatVal matrix, ref num_val scalar)
+    internal static MatVal ScalarOverComplexArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexDivide);
     }
 
-    internal static MatVal kl(MatVal left, MatVal right)
+    internal static MatVal ArrayOverArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexDivide);
     }
 
     // Differences: x - y, y - x, m[i,j] - s, s - m[i,j], l[i,j] - r[i,j], and r[i,j] - l[i,j].
-    internal static object lh(NumVal x, NumVal y)
+    internal static object NumberMinusNumber(NumVal x, NumVal y)
     {
         return ScalarKernel(x, y, ComplexSubtract);
     }
 
-    internal static object of(NumVal x, NumVal y)
-    {
-        return ScalarKernel(x, y, ComplexSubtract);
-    }
-
-    internal static object nf(NumVal x, NumVal y)
+    internal static object NumberMinusNumberReversed(NumVal x, NumVal y)
     {
         return ScalarKernel(y, x, ComplexSubtract);
     }
 
-    internal static MatVal mi(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealArrayMinusRealScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexSubtract);
     }
 
-    internal static MatVal ma(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealArrayMinusComplexScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexSubtract);
     }
 
-    internal static MatVal mb(MatVal matrix, ref num_val scalar)
+    internal static MatVal ComplexArrayMinusScalar(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, false, ComplexSubtract);
     }
 
-    internal static MatVal no(MatVal matrix, ref num_val scalar)
-    {
-        return MatrixScalarKernel(matrix, ref scalar, false, ComplexSubtract);
-    }
-
-    internal static MatVal np(MatVal matrix, ref num_val scalar)
-    {
-        return MatrixScalarKernel(matrix, ref scalar, false, ComplexSubtract);
-    }
-
-    internal static MatVal ml(MatVal matrix, ref num_val scalar)
+    internal static MatVal RealScalarMinusRealArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexSubtract);
     }
 
-    internal static MatVal md(MatVal matrix, ref num_val scalar)
+    internal static MatVal ComplexScalarMinusRealArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexSubtract);
     }
 
-    internal static MatVal me(MatVal matrix, ref num_val scalar)
+    internal static MatVal ScalarMinusComplexArray(MatVal matrix, ref num_val scalar)
     {
         return MatrixScalarKernel(matrix, ref scalar, true, ComplexSubtract);
     }
 
-    internal static MatVal mz(MatVal left, MatVal right)
+    internal static MatVal RealArrayMinusRealArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexSubtract);
     }
 
-    internal static MatVal mt(MatVal left, MatVal right)
+    internal static MatVal RealArrayMinusComplexArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexSubtract);
     }
 
-    internal static MatVal mu(MatVal left, MatVal right)
+    internal static MatVal ComplexArrayMinusRealArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexSubtract);
     }
 
-    internal static MatVal mv(MatVal left, MatVal right)
+    internal static MatVal ComplexArrayMinusComplexArray(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(left, right, ComplexSubtract);
     }
 
-    internal static MatVal ol(MatVal left, MatVal right)
-    {
-        return MatrixMatrixKernel(left, right, ComplexSubtract);
-    }
-
-    internal static MatVal om(MatVal left, MatVal right)
-    {
-        return MatrixMatrixKernel(left, right, ComplexSubtract);
-    }
-
-    internal static MatVal oo(MatVal left, MatVal right)
-    {
-        return MatrixMatrixKernel(left, right, ComplexSubtract);
-    }
-
-    internal static MatVal od(MatVal left, MatVal right)
+    internal static MatVal RealArrayMinusRealArrayReversed(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(right, left, ComplexSubtract);
     }
 
-    internal static MatVal nz(MatVal left, MatVal right)
+    internal static MatVal RealArrayMinusComplexArrayReversed(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(right, left, ComplexSubtract);
     }
 
-    internal static MatVal oa(MatVal left, MatVal right)
+    internal static MatVal ComplexArrayMinusRealArrayReversed(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(right, left, ComplexSubtract);
     }
 
-    internal static MatVal ob(MatVal left, MatVal right)
+    internal static MatVal ComplexArrayMinusComplexArrayReversed(MatVal left, MatVal right)
     {
         return MatrixMatrixKernel(right, left, ComplexSubtract);
     }
 
     // Negation: -x.
-    internal static object my(NumVal x)
+    internal static object NegatedNumber(NumVal x)
     {
         return ScalarKernel(x, x, ComplexNegate);
     }
 
-    internal static MatVal lg(MatVal matrix)
+    internal static MatVal NegatedRealArray(MatVal matrix)
     {
         num_val unused = default(num_val);
         return MatrixScalarKernel(matrix, ref unused, false, ComplexNegate);
     }
 
-    internal static MatVal lb(MatVal matrix)
+    internal static MatVal NegatedComplexArray(MatVal matrix)
     {
-        return lg(matrix);
+        return NegatedRealArray(matrix);
     }
 }

@@ -386,7 +386,7 @@ internal partial class Module1
 
     internal static MatVal UnaryOp(MatVal matrix)
     {
-        return matrix.HasPtrs ? NestedUnaryOp(matrix) : ((matrix.m_iarr == null) ? lg(matrix) : lb(matrix));
+        return matrix.HasPtrs ? NestedUnaryOp(matrix) : ((matrix.m_iarr == null) ? NegatedRealArray(matrix) : NegatedComplexArray(matrix));
     }
 
     internal static MatVal ElementVecScalarOpA(MatVal matrix, NumVal scalar)
@@ -413,7 +413,7 @@ internal partial class Module1
         {
             return NestedUnaryOp(mx);
         }
-        return (mx.m_iarr == null) ? lg(mx) : lb(mx);
+        return (mx.m_iarr == null) ? NegatedRealArray(mx) : NegatedComplexArray(mx);
     }
 
     internal static MatVal VecScalarOpA(MatVal matrix, NumVal scalar)
@@ -424,9 +424,9 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return ln(matrix, ref scalar.Data);
+            return ComplexArrayTimesScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? lm(matrix, ref scalar.Data) : mh(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? RealArrayTimesComplexScalar(matrix, ref scalar.Data) : RealArrayTimesRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal ScalarVecOpA(MatVal matrix, NumVal scalar)
@@ -437,9 +437,9 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return lq(matrix, ref scalar.Data);
+            return ScalarTimesComplexArray(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? lp(matrix, ref scalar.Data) : mj(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? ComplexScalarTimesRealArray(matrix, ref scalar.Data) : RealScalarTimesRealArray(matrix, ref scalar.Data);
     }
 
     internal static MatVal NestedUnaryOp(MatVal x)
@@ -456,7 +456,7 @@ internal partial class Module1
                 NumVal elementScalar = element as NumVal;
                 if ((object)elementScalar != null)
                 {
-                    value = my(elementScalar);
+                    value = NegatedNumber(elementScalar);
                 }
                 else
                 {
@@ -482,9 +482,9 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return lt(matrix, ref scalar.Data);
+            return ComplexArrayOverScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? ls(matrix, ref scalar.Data) : mg(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? RealArrayOverComplexScalar(matrix, ref scalar.Data) : RealArrayOverRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal ScalarMatOpA(MatVal matrix, NumVal scalar)
@@ -495,9 +495,9 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return lx(matrix, ref scalar.Data);
+            return ScalarOverComplexArray(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? lw(matrix, ref scalar.Data) : mk(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? ComplexScalarOverRealArray(matrix, ref scalar.Data) : RealScalarOverRealArray(matrix, ref scalar.Data);
     }
 
     internal static MatVal VecVecOpA(MatVal left, MatVal right)
@@ -525,9 +525,9 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return mb(matrix, ref scalar.Data);
+            return ComplexArrayMinusScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? ma(matrix, ref scalar.Data) : mi(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? RealArrayMinusComplexScalar(matrix, ref scalar.Data) : RealArrayMinusRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal ScalarMatOpC(MatVal matrix, NumVal scalar)
@@ -538,9 +538,9 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return me(matrix, ref scalar.Data);
+            return ScalarMinusComplexArray(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? md(matrix, ref scalar.Data) : ml(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? ComplexScalarMinusRealArray(matrix, ref scalar.Data) : RealScalarMinusRealArray(matrix, ref scalar.Data);
     }
 
     internal static MatVal MatMatOpC(MatVal left, MatVal right)
@@ -570,7 +570,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = kt(elementScalar, otherScalar);
+                        value = NumberTimesNumber(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -630,7 +630,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = na(elementScalar, otherScalar);
+                        value = NumberTimesNumberReversed(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -695,7 +695,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = lc(elementScalar, otherScalar);
+                        value = NumberOverNumber(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -729,7 +729,7 @@ internal partial class Module1
                             AppException.Raise("must be a scalar or a matrix", 2u);
                             return result;
                         }
-                        value = kl(elementMatrix, otherMatrix);
+                        value = ArrayOverArray(elementMatrix, otherMatrix);
                     }
                 }
                 result.SetElement(row, col, value);
@@ -755,7 +755,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = nd(elementScalar, otherScalar);
+                        value = NumberOverNumberReversed(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -789,7 +789,7 @@ internal partial class Module1
                             AppException.Raise("must be a scalar or a matrix", 1u);
                             return result;
                         }
-                        value = kl(elementMatrix, otherMatrix);
+                        value = ArrayOverArray(elementMatrix, otherMatrix);
                     }
                 }
                 result.SetElement(row, col, value);
@@ -802,7 +802,7 @@ internal partial class Module1
     {
         if (!left.HasPtrs && !right.HasPtrs)
         {
-            return (left.m_iarr == null) ? ((right.m_iarr == null) ? mw(left, right) : mp(left, right)) : ((right.m_iarr == null) ? mq(left, right) : mr(left, right));
+            return (left.m_iarr == null) ? ((right.m_iarr == null) ? RealArrayTimesRealArray(left, right) : RealArrayTimesComplexArray(left, right)) : ((right.m_iarr == null) ? ComplexArrayTimesRealArray(left, right) : ComplexArrayTimesComplexArray(left, right));
         }
         return NestedVecVecOpA(left, right);
     }
@@ -824,7 +824,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = lh(elementScalar, otherScalar);
+                        value = NumberMinusNumber(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -884,7 +884,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = nf(elementScalar, otherScalar);
+                        value = NumberMinusNumberReversed(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -931,7 +931,7 @@ internal partial class Module1
     {
         if (!left.HasPtrs && !right.HasPtrs)
         {
-            return (left.m_iarr == null) ? ((right.m_iarr == null) ? mz(left, right) : mt(left, right)) : ((right.m_iarr == null) ? mu(left, right) : mv(left, right));
+            return (left.m_iarr == null) ? ((right.m_iarr == null) ? RealArrayMinusRealArray(left, right) : RealArrayMinusComplexArray(left, right)) : ((right.m_iarr == null) ? ComplexArrayMinusRealArray(left, right) : ComplexArrayMinusComplexArray(left, right));
         }
         return NestedMatMatOpC(left, right);
     }
@@ -968,7 +968,7 @@ internal partial class Module1
                     NumVal rightScalar = rightElement as NumVal;
                     if ((object)rightScalar != null)
                     {
-                        value = kt(leftScalar, rightScalar);
+                        value = NumberTimesNumber(leftScalar, rightScalar);
                     }
                     else
                     {
@@ -1039,7 +1039,7 @@ internal partial class Module1
                     NumVal rightScalar = rightElement as NumVal;
                     if ((object)rightScalar != null)
                     {
-                        value = lh(leftScalar, rightScalar);
+                        value = NumberMinusNumber(leftScalar, rightScalar);
                     }
                     else
                     {
@@ -1116,9 +1116,9 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return nm(matrix, ref scalar.Data);
+            return ComplexArrayOverScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? nl(matrix, ref scalar.Data) : mg(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? RealArrayOverComplexScalar(matrix, ref scalar.Data) : RealArrayOverRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal MatScalarOpD(MatVal matrix, NumVal scalar)
@@ -1129,9 +1129,9 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return np(matrix, ref scalar.Data);
+            return ComplexArrayMinusScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? no(matrix, ref scalar.Data) : mi(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? RealArrayMinusComplexScalar(matrix, ref scalar.Data) : RealArrayMinusRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal MatMatOpE(MatVal left, MatVal right)
@@ -1152,16 +1152,16 @@ internal partial class Module1
         }
         if (matrix.m_iarr != null)
         {
-            return nt(matrix, ref scalar.Data);
+            return ComplexArrayTimesScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? ns(matrix, ref scalar.Data) : mh(matrix, ref scalar.Data);
+        return (!(scalar.Data.ip == 0.0)) ? RealArrayTimesComplexScalar(matrix, ref scalar.Data) : RealArrayTimesRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal DispatchVecVecOpB(MatVal left, MatVal right)
     {
         if (!left.HasPtrs && !right.HasPtrs)
         {
-            return (left.m_iarr == null) ? ((right.m_iarr == null) ? oc(left, right) : nv(left, right)) : ((right.m_iarr == null) ? nw(left, right) : nx(left, right));
+            return (left.m_iarr == null) ? ((right.m_iarr == null) ? RealArrayTimesRealArrayReversed(left, right) : RealArrayTimesComplexArrayReversed(left, right)) : ((right.m_iarr == null) ? ComplexArrayTimesRealArrayReversed(left, right) : ComplexArrayTimesComplexArrayReversed(left, right));
         }
         return NestedVecVecOpB(left, right);
     }
@@ -1183,7 +1183,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = oe(elementScalar, otherScalar);
+                        value = NumberOverNumber(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -1217,7 +1217,7 @@ internal partial class Module1
                             AppException.Raise("must be a scalar or a matrix", 1u);
                             return result;
                         }
-                        value = kl(elementMatrix, otherMatrix);
+                        value = ArrayOverArray(elementMatrix, otherMatrix);
                     }
                 }
                 result.SetElement(row, col, value);
@@ -1243,7 +1243,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = of(elementScalar, otherScalar);
+                        value = NumberMinusNumber(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -1290,7 +1290,7 @@ internal partial class Module1
     {
         if (!left.HasPtrs && !right.HasPtrs)
         {
-            return (left.m_iarr == null) ? ((right.m_iarr == null) ? od(left, right) : nz(left, right)) : ((right.m_iarr == null) ? oa(left, right) : ob(left, right));
+            return (left.m_iarr == null) ? ((right.m_iarr == null) ? RealArrayMinusRealArrayReversed(left, right) : RealArrayMinusComplexArrayReversed(left, right)) : ((right.m_iarr == null) ? ComplexArrayMinusRealArrayReversed(left, right) : ComplexArrayMinusComplexArrayReversed(left, right));
         }
         return NestedMatMatOpE(left, right);
     }
@@ -1312,7 +1312,7 @@ internal partial class Module1
                     NumVal otherScalar = (object)scalar as NumVal;
                     if ((object)otherScalar != null)
                     {
-                        value = oi(elementScalar, otherScalar);
+                        value = NumberTimesNumber(elementScalar, otherScalar);
                     }
                     else
                     {
@@ -1373,7 +1373,7 @@ internal partial class Module1
                     NumVal rightScalar = rightElement as NumVal;
                     if ((object)rightScalar != null)
                     {
-                        value = na(leftScalar, rightScalar);
+                        value = NumberTimesNumberReversed(leftScalar, rightScalar);
                     }
                     else
                     {
@@ -1434,7 +1434,7 @@ internal partial class Module1
                     NumVal rightScalar = rightElement as NumVal;
                     if ((object)rightScalar != null)
                     {
-                        value = nf(leftScalar, rightScalar);
+                        value = NumberMinusNumberReversed(leftScalar, rightScalar);
                     }
                     else
                     {
@@ -1491,7 +1491,7 @@ internal partial class Module1
     {
         if (!left.HasPtrs && !right.HasPtrs)
         {
-            return (left.m_iarr == null) ? ((right.m_iarr == null) ? mz(left, right) : ol(left, right)) : ((right.m_iarr == null) ? om(left, right) : oo(left, right));
+            return (left.m_iarr == null) ? ((right.m_iarr == null) ? RealArrayMinusRealArray(left, right) : RealArrayMinusComplexArray(left, right)) : ((right.m_iarr == null) ? ComplexArrayMinusRealArray(left, right) : ComplexArrayMinusComplexArray(left, right));
         }
         return NestedMatMatOpD(left, right);
     }
@@ -1531,7 +1531,7 @@ internal partial class Module1
                     NumVal rightScalar = rightElement as NumVal;
                     if ((object)rightScalar != null)
                     {
-                        value = of(leftScalar, rightScalar);
+                        value = NumberMinusNumber(leftScalar, rightScalar);
                     }
                     else
                     {
@@ -1578,7 +1578,7 @@ internal partial class Module1
     {
         if (!left.HasPtrs && !right.HasPtrs)
         {
-            return (left.m_iarr == null) ? ((right.m_iarr == null) ? mw(left, right) : os(left, right)) : ((right.m_iarr == null) ? ot(left, right) : ou(left, right));
+            return (left.m_iarr == null) ? ((right.m_iarr == null) ? RealArrayTimesRealArray(left, right) : RealArrayTimesComplexArray(left, right)) : ((right.m_iarr == null) ? ComplexArrayTimesRealArray(left, right) : ComplexArrayTimesComplexArray(left, right));
         }
         return NestedVecVecOpC(left, right);
     }
@@ -1601,7 +1601,7 @@ internal partial class Module1
                     NumVal rightScalar = rightElement as NumVal;
                     if ((object)rightScalar != null)
                     {
-                        value = oi(leftScalar, rightScalar);
+                        value = NumberTimesNumber(leftScalar, rightScalar);
                     }
                     else
                     {

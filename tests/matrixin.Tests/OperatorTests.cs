@@ -92,8 +92,8 @@ public class OperatorTests
         Assert.Equal(new double[] { -2.0, 0.0 }, scalarOverMatrix.m_iarr);
         MatVal cancelled = Module1.MatMatOpC(complex, Values.Complex(2, 1, new double[] { 0.0, 0.0 }, new double[] { 2.0, 0.0 }));
         AssertReal(cancelled, 1.0, 3.0);
-        AssertNumber(Module1.na(Values.Number(1.0, 1.0), Values.Number(2.0, -1.0)), 3.0, 1.0);
-        AssertNumber(Module1.nd(Values.Number(3.0, 4.0), Values.Number(25.0)), 3.0, -4.0);
+        AssertNumber(Module1.NumberTimesNumberReversed(Values.Number(1.0, 1.0), Values.Number(2.0, -1.0)), 3.0, 1.0);
+        AssertNumber(Module1.NumberOverNumberReversed(Values.Number(3.0, 4.0), Values.Number(25.0)), 3.0, -4.0);
     }
 
     [Fact]
