@@ -294,11 +294,11 @@ internal partial class Module1
 
     internal static int ClassifyInteger(double a)
     {
-        if (a > 2147483647.0)
+        if (a > int.MaxValue)
         {
             return 2;
         }
-        if (a < -2147483648.0)
+        if (a < int.MinValue)
         {
             return 3;
         }
@@ -426,7 +426,7 @@ internal partial class Module1
         {
             return ComplexArrayTimesScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? RealArrayTimesComplexScalar(matrix, ref scalar.Data) : RealArrayTimesRealScalar(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? RealArrayTimesComplexScalar(matrix, ref scalar.Data) : RealArrayTimesRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal ScalarVecOpA(MatVal matrix, NumVal scalar)
@@ -439,7 +439,7 @@ internal partial class Module1
         {
             return ScalarTimesComplexArray(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? ComplexScalarTimesRealArray(matrix, ref scalar.Data) : RealScalarTimesRealArray(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? ComplexScalarTimesRealArray(matrix, ref scalar.Data) : RealScalarTimesRealArray(matrix, ref scalar.Data);
     }
 
     internal static MatVal NestedUnaryOp(MatVal x)
@@ -484,7 +484,7 @@ internal partial class Module1
         {
             return ComplexArrayOverScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? RealArrayOverComplexScalar(matrix, ref scalar.Data) : RealArrayOverRealScalar(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? RealArrayOverComplexScalar(matrix, ref scalar.Data) : RealArrayOverRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal ScalarMatOpA(MatVal matrix, NumVal scalar)
@@ -497,7 +497,7 @@ internal partial class Module1
         {
             return ScalarOverComplexArray(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? ComplexScalarOverRealArray(matrix, ref scalar.Data) : RealScalarOverRealArray(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? ComplexScalarOverRealArray(matrix, ref scalar.Data) : RealScalarOverRealArray(matrix, ref scalar.Data);
     }
 
     internal static MatVal VecVecOpA(MatVal left, MatVal right)
@@ -527,7 +527,7 @@ internal partial class Module1
         {
             return ComplexArrayMinusScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? RealArrayMinusComplexScalar(matrix, ref scalar.Data) : RealArrayMinusRealScalar(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? RealArrayMinusComplexScalar(matrix, ref scalar.Data) : RealArrayMinusRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal ScalarMatOpC(MatVal matrix, NumVal scalar)
@@ -540,7 +540,7 @@ internal partial class Module1
         {
             return ScalarMinusComplexArray(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? ComplexScalarMinusRealArray(matrix, ref scalar.Data) : RealScalarMinusRealArray(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? ComplexScalarMinusRealArray(matrix, ref scalar.Data) : RealScalarMinusRealArray(matrix, ref scalar.Data);
     }
 
     internal static MatVal MatMatOpC(MatVal left, MatVal right)
@@ -1118,7 +1118,7 @@ internal partial class Module1
         {
             return ComplexArrayOverScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? RealArrayOverComplexScalar(matrix, ref scalar.Data) : RealArrayOverRealScalar(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? RealArrayOverComplexScalar(matrix, ref scalar.Data) : RealArrayOverRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal MatScalarOpD(MatVal matrix, NumVal scalar)
@@ -1131,7 +1131,7 @@ internal partial class Module1
         {
             return ComplexArrayMinusScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? RealArrayMinusComplexScalar(matrix, ref scalar.Data) : RealArrayMinusRealScalar(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? RealArrayMinusComplexScalar(matrix, ref scalar.Data) : RealArrayMinusRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal MatMatOpE(MatVal left, MatVal right)
@@ -1154,7 +1154,7 @@ internal partial class Module1
         {
             return ComplexArrayTimesScalar(matrix, ref scalar.Data);
         }
-        return (!(scalar.Data.ip == 0.0)) ? RealArrayTimesComplexScalar(matrix, ref scalar.Data) : RealArrayTimesRealScalar(matrix, ref scalar.Data);
+        return (scalar.Data.ip != 0.0) ? RealArrayTimesComplexScalar(matrix, ref scalar.Data) : RealArrayTimesRealScalar(matrix, ref scalar.Data);
     }
 
     internal static MatVal DispatchVecVecOpB(MatVal left, MatVal right)
@@ -1666,7 +1666,7 @@ internal partial class Module1
     internal unsafe static aMatrix* NewMatrix(ImcAllocator* allocator, uint r, uint cols, double* rv, double* iv)
     {
         int* top = (int*)((byte*)allocator + 96);
-        *top = *top + -24;
+        *top -= 24;
         if ((uint)(*top) < *(uint*)((byte*)allocator + 100))
         {
             AllocatorGrow(allocator, 24u);
@@ -1785,11 +1785,11 @@ internal partial class Module1
             while (col <= lastCol);
             if (nearest == 0.0)
             {
-                CollectMatchingIndices(list, matrix, firstCol, lastCol, firstRow, lastRow, (comparison_pred)new eq_ignoreIp_pred(target, option), flags);
+                CollectMatchingIndices(list, matrix, firstCol, lastCol, firstRow, lastRow, new eq_ignoreIp_pred(target, option), flags);
                 return list;
             }
         }
-        CollectMatchingIndices(list, matrix, firstCol, lastCol, firstRow, lastRow, (comparison_pred)new range_pred(target - nearest, nearest + target, option), flags);
+        CollectMatchingIndices(list, matrix, firstCol, lastCol, firstRow, lastRow, new range_pred(target - nearest, nearest + target, option), flags);
         return list;
     }
 
