@@ -1,6 +1,6 @@
 /* Stands in for the host program's native runtime (native.dll): the functions that Module1 calls
    (_isnan and the context allocator), and AllocatorCreate, with which tests and the example do the
-   host's part of making a context. Written from Module1's calls, not the host's code.
+   host's part of making a context.
    Module1 was built for 32 bits and keeps addresses in 32-bit ints, so every allocator and every
    block it hands out lies below 2 GiB: memory is mapped at low addresses with MAP_FIXED_NOREPLACE. */
 #define _GNU_SOURCE
